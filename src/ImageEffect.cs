@@ -20,7 +20,7 @@ namespace Demo
         private Dictionary<string, Texture2D> textures;
         private Texture2D currentTex;
 
-        public ImageEffect(Microsoft.Xna.Framework.Game game, GraphicsDeviceManager graphics, string[] textures)
+        public ImageEffect(Microsoft.Xna.Framework.Game game, GraphicsDeviceManager graphics, params string[] textures)
             : base(game, graphics)
         {
             // reset() is called before the texture dictionary exists; it must not touch textures.
@@ -40,9 +40,8 @@ namespace Demo
                     Viewport v = device.Viewport;
                     int w = v.Width;
                     int h = v.Height;
-                    // Parameters are fractions of the viewport; both width and height of the
-                    // rectangle are scaled by viewport width.
-                    targetRect = new Rectangle((int)(w*ev.par1), (int)(h*ev.par2), (int)(w*ev.par3), (int)(w*ev.par4));
+                    // Parameters are fractions of the viewport.
+                    targetRect = new Rectangle((int)(w*ev.par1), (int)(h*ev.par2), (int)(w*ev.par3), (int)(h*ev.par4));
                     break;
                 case eType.ImageBlend:
                     if (ev.sParam == "Additive")

@@ -36,6 +36,12 @@ namespace Demo
 
         public void stopMusic()
         {
+            // Dropping the cue lets the next startMusic play it anew.
+            if (music != null)
+            {
+                music.Stop(AudioStopOptions.Immediate);
+                music = null;
+            }
         }
 
         /// <summary>

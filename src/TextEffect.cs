@@ -65,7 +65,7 @@ namespace Demo
             }
 
             // There is one swap per adjacent pair. A message of one character gives an empty swaps
-            // array, which render then indexes.
+            // array: it has nothing to swap and is drawn as it is.
             maxSwaps = goal.Length - 1;
             swaps = new int[maxSwaps];
 
@@ -170,7 +170,6 @@ namespace Demo
             }
 
             float interpolater = (float)timeDelta / (float)swapSpeed;
-            int syncbit = swaps[(swaps.Length - 1) - curPos];
 
             float[] xpos = new float[current.Length];
             float[] xscale = new float[current.Length];
@@ -181,14 +180,18 @@ namespace Demo
                 xscale[i] = 1.0f;
             }
 
-            // The pair at syncbit trades places. The left character slides one charSize (54 px)
-            // right and the right one slides left.
-            xpos[syncbit] = MathHelper.SmoothStep(syncbit * charSize, (syncbit + 1) * charSize, interpolater);
-            xpos[syncbit + 1] = MathHelper.SmoothStep((syncbit + 1) * charSize, syncbit * charSize, interpolater);
-            // Scaling by 1.55 drives CatmullRom past 1: for example, interpolater 0.5 gives 0.775.
-            // One character grows toward 1.6 and the other shrinks toward 0.4 while they cross.
-            xscale[syncbit] = MathHelper.CatmullRom(1.0f, 1.0f, 1.6f, 1.0f, interpolater * 1.55f);
-            xscale[syncbit + 1] = MathHelper.CatmullRom(1.0f, 1.0f, 0.4f, 1.0f, interpolater * 1.55f);
+            if (swaps.Length > 0)
+            {
+                int syncbit = swaps[(swaps.Length - 1) - curPos];
+                // The pair at syncbit trades places. The left character slides one charSize (54 px)
+                // right and the right one slides left.
+                xpos[syncbit] = MathHelper.SmoothStep(syncbit * charSize, (syncbit + 1) * charSize, interpolater);
+                xpos[syncbit + 1] = MathHelper.SmoothStep((syncbit + 1) * charSize, syncbit * charSize, interpolater);
+                // Scaling by 1.55 drives CatmullRom past 1: for example, interpolater 0.5 gives 0.775.
+                // One character grows toward 1.6 and the other shrinks toward 0.4 while they cross.
+                xscale[syncbit] = MathHelper.CatmullRom(1.0f, 1.0f, 1.6f, 1.0f, interpolater * 1.55f);
+                xscale[syncbit + 1] = MathHelper.CatmullRom(1.0f, 1.0f, 0.4f, 1.0f, interpolater * 1.55f);
+            }
 
             char[] render = new char[goal.Length];
             for (int i = 0; i < goal.Length; i++)
