@@ -1,5 +1,9 @@
 using System.Reflection;
 using Microsoft.Xna.Framework;
+using Xunit;
+
+// Demo keeps its VSM and FullScreen in statics and the gamepad is shared: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Demo.Tests
 {
@@ -22,7 +26,7 @@ namespace Demo.Tests
         // the Demo's own DemoTimeline, loaded and reset
         public Timeline timeline
         {
-            get { return field<Timeline>(this, "timeline"); }
+            get { return DemoHarness.field<Timeline>(this, "timeline"); }
         }
 
         public void frame()
@@ -45,6 +49,17 @@ namespace Demo.Tests
                     return (T)f.GetValue(o);
             }
             throw new System.MissingFieldException(name);
+        }
+
+        // hands one event to an effect, as a timeline does
+        public static void send(DemoEffect e, long time, DemoEffect.eType type, float par1 = 0, float par2 = 0, float par3 = 0, float par4 = 0)
+        {
+            DemoEvent ev = new DemoEvent(time, null, type);
+            ev.par1 = par1;
+            ev.par2 = par2;
+            ev.par3 = par3;
+            ev.par4 = par4;
+            e.handleEvent(ev);
         }
 
         public static void play(Timeline t, long from, long to, long step)
