@@ -108,16 +108,6 @@ namespace Microsoft.Xna.Framework.Graphics
 
         public string Name { get; private set; }
 
-        public void SetValue(bool value)
-        {
-            this.value = value;
-        }
-
-        public void SetValue(int value)
-        {
-            this.value = value;
-        }
-
         public void SetValue(float value)
         {
             this.value = value;
@@ -164,34 +154,9 @@ namespace Microsoft.Xna.Framework.Graphics
             this.value = value.Clone();
         }
 
-        public bool GetValueBoolean()
-        {
-            return Get<bool>();
-        }
-
-        public int GetValueInt32()
-        {
-            return Get<int>();
-        }
-
         public float GetValueSingle()
         {
             return Get<float>();
-        }
-
-        public Vector2 GetValueVector2()
-        {
-            return Get<Vector2>();
-        }
-
-        public Vector3 GetValueVector3()
-        {
-            return Get<Vector3>();
-        }
-
-        public Vector4 GetValueVector4()
-        {
-            return Get<Vector4>();
         }
 
         public Matrix GetValueMatrix()

@@ -38,11 +38,6 @@ namespace Microsoft.Xna.Framework.Graphics
             renderTargets[renderTargetIndex] = renderTarget;
         }
 
-        public RenderTarget GetRenderTarget(int renderTargetIndex)
-        {
-            return renderTargets[renderTargetIndex];
-        }
-
         public void ResolveRenderTarget(int renderTargetIndex)
         {
         }

@@ -31,13 +31,6 @@ namespace Microsoft.Xna.Framework.Graphics
         {
             this.data = (T[])data.Clone();
         }
-
-        // Copies back what SetData stored; untouched elements stay as they are.
-        public void GetData<T>(T[] data) where T : struct
-        {
-            if (this.data != null)
-                Array.Copy(this.data, data, Math.Min(this.data.Length, data.Length));
-        }
     }
 
     public class TextureCube : Texture
@@ -121,12 +114,6 @@ namespace Microsoft.Xna.Framework.Graphics
             Array.Copy(data, startIndex, copy, 0, elementCount);
             this.data = copy;
         }
-
-        public void GetData<T>(T[] data) where T : struct
-        {
-            if (this.data != null)
-                Array.Copy(this.data, data, Math.Min(this.data.Length, data.Length));
-        }
     }
 
     public class IndexBuffer
@@ -152,12 +139,6 @@ namespace Microsoft.Xna.Framework.Graphics
             T[] copy = new T[elementCount];
             Array.Copy(data, startIndex, copy, 0, elementCount);
             this.data = copy;
-        }
-
-        public void GetData<T>(T[] data) where T : struct
-        {
-            if (this.data != null)
-                Array.Copy(this.data, data, Math.Min(this.data.Length, data.Length));
         }
     }
 
