@@ -12,12 +12,12 @@ namespace Microsoft.Xna.Framework.Content
 
         private readonly Dictionary<string, object> loaded = new Dictionary<string, object>();
 
+        private readonly IServiceProvider serviceProvider;
+
         public ContentManager(IServiceProvider serviceProvider)
         {
-            ServiceProvider = serviceProvider;
+            this.serviceProvider = serviceProvider;
         }
-
-        public IServiceProvider ServiceProvider { get; private set; }
 
         // The same asset name gives the same object until Unload.
         public T Load<T>(string assetName)
@@ -38,7 +38,7 @@ namespace Microsoft.Xna.Framework.Content
         private object Create(Type type)
         {
             GraphicsDevice device = null;
-            IGraphicsDeviceService service = ServiceProvider.GetService(typeof(IGraphicsDeviceService)) as IGraphicsDeviceService;
+            IGraphicsDeviceService service = serviceProvider.GetService(typeof(IGraphicsDeviceService)) as IGraphicsDeviceService;
             if (service != null)
                 device = service.GraphicsDevice;
 

@@ -227,11 +227,6 @@ namespace Microsoft.Xna.Framework.Graphics
             get { return list[index]; }
         }
 
-        public int Count
-        {
-            get { return list.Count; }
-        }
-
         public IEnumerator<EffectPass> GetEnumerator()
         {
             return list.GetEnumerator();

@@ -63,11 +63,6 @@ namespace Microsoft.Xna.Framework
 
         public void Run()
         {
-            // XNA creates the device in Run if nobody did before.
-            GraphicsDeviceManager manager = services.GetService(typeof(IGraphicsDeviceManager)) as GraphicsDeviceManager;
-            if (manager != null && manager.GraphicsDevice == null)
-                manager.ApplyChanges();
-
             Initialize();
             GameTime gameTime = new GameTime();
             Stopwatch clock = Stopwatch.StartNew();
