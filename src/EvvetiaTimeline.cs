@@ -30,6 +30,7 @@ namespace Demo
             effects.Add("fade", new FlashEffect(game, graphics));
             effects.Add("text", new TextEffect(game, graphics));
             effects.Add("edge", new EdgeDetectEffect(game, graphics));
+            effects.Add("frontimg", new ImageEffect(game, graphics, "Content/Textures/logo_evoiddroid", "Content/Textures/logo_excessprocess"));
             effects.Add("change", new ChangeImageEffect(game, graphics, "Content/Textures/storycrop1"));
             effects.Add("flash", new FlashEffect(game, graphics));
             effects.Add("stats", new StatsEffect(game, graphics));
@@ -53,8 +54,6 @@ namespace Demo
             addEvent(0, "bees", eType.InitAndBegin);
             addEvent(10000, "bees", eType.End);
             addEvent(10000, "liquid", eType.InitAndBegin);
-            // "frontimg" is not registered in addAllEffects, so whatever these events reach
-            // depends on how the base Timeline treats a name without an effect.
             addEvent(10000, "frontimg", eType.InitAndBegin);
             addEvent(10000, "frontimg", eType.SetTexture, "Content/Textures/logo_evoiddroid");
             addEvent(10000, "frontimg", eType.SetInterpolator, si);

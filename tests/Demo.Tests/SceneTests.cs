@@ -108,5 +108,24 @@ namespace Demo.Tests
             t.render(200000);
             Assert.True(h.IsExiting);
         }
+
+        [Fact]
+        public void evvetiaFrontLogosShowUnderTheirEnvelope()
+        {
+            DemoHarness h = new DemoHarness();
+            EvvetiaTimeline t = new EvvetiaTimeline(h, h.manager);
+            t.loadContent();
+            t.reset();
+            DemoEffect front = t.effects["frontimg"];
+            SpriteBatch batch = DemoHarness.field<SpriteBatch>(front, "spriteBatch");
+
+            // 500 ms into the sine envelope its alpha is 0.5
+            DemoHarness.play(t, 0, 10500, 250);
+            Assert.Same(front.content.Load<Texture2D>("Content/Textures/logo_evoiddroid"), batch.Items[0].Texture);
+            Assert.Equal(new Color(new Vector4(1, 1, 1, 0.5f)), batch.Items[0].Color);
+
+            DemoHarness.play(t, 10750, 12500, 250);
+            Assert.Same(front.content.Load<Texture2D>("Content/Textures/logo_excessprocess"), batch.Items[0].Texture);
+        }
     }
 }
