@@ -709,6 +709,8 @@ namespace Demo
 			fx.Parameters["Bones"].SetValue(bones);
 			
 			fx.Parameters["world"].SetValue(world);
+			// set inside the active pass, so committed before the draw
+			fx.CommitChanges();
 
 			foreach (ModelMesh mesh in model.Meshes)
 			{

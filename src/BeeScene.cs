@@ -111,9 +111,10 @@ namespace Demo
 
             effect.Begin();
             effect.CurrentTechnique.Passes[0].Begin();
-            // Bones are set once before the first pass; the second pass reuses the same effect and
-            // so the same bone values.
+            // Bones are set once, inside the first pass and so committed before its draw; the second
+            // pass reuses the same effect and so the same bone values.
             effect.Parameters["Bones"].SetValue(vBones);
+            effect.CommitChanges();
             foreach (ModelMesh mesh in model.Meshes)
             {
                 device.Indices = mesh.IndexBuffer;

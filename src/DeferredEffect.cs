@@ -338,8 +338,8 @@ namespace Demo
                     vertTmp[i + 9 * j].Normal = vertTmp[i + 9 * j].Position;
                     vertTmp[i + 9 * j].Tangent = new Vector3(-(float)Math.Sin(Math.PI * 2.0 * j / 16),
                                                              0.0f,
-                                                             (float)Math.Cos(Math.PI * 2.0 * j / 16));
-                    vertTmp[i + 9 * j].Binormal = Vector3.Cross(vertTmp[i].Normal, vertTmp[i].Tangent);
+                                                             -(float)Math.Cos(Math.PI * 2.0 * j / 16));
+                    vertTmp[i + 9 * j].Binormal = Vector3.Cross(vertTmp[i + 9 * j].Normal, vertTmp[i + 9 * j].Tangent);
                     vertTmp[i + 9 * j].TextureCoordinate = new Vector2(j / 16.0f, 1.0f - i / 8.0f);
                 }
             }

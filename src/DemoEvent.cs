@@ -13,11 +13,16 @@ namespace Demo
         public string sParam;
         public Interpolator subEffParam;
 
+        // the order in which events were made, which keeps events of one time in the order added
+        static long made;
+        public long order;
+
         public DemoEvent(long time, string effect, DemoEffect.eType type)
         {
             this.time = time;
             this.effect = effect;
             this.type = type;
+            order = made++;
         }
     }
 }

@@ -388,7 +388,7 @@ namespace Demo
             addEvent(305000, "", eType.StopDemo);
 
             // Events are added out of time order, so they are sorted before playback. Equal times
-            // may not keep the order in which they were added.
+            // keep the order in which they were added.
             events.Sort(compareEventTimes);
         }
     }

@@ -46,6 +46,7 @@ namespace Demo
         VertexDeclaration obstacleVertDecl;
         VertexBuffer vbQuad;
         VertexDeclaration declQuad;
+        VertexDeclaration vertDecl;
         Texture2D bumpTex;
 
         Model model;
@@ -346,8 +347,8 @@ namespace Demo
             graphics.GraphicsDevice.Vertices[0].SetSource(vbQuad, 0, VertexPositionColor.SizeInBytes);
             graphics.GraphicsDevice.VertexDeclaration = declQuad;
 
-            int width = graphics.GraphicsDevice.Viewport.Width;
-            int height = graphics.GraphicsDevice.Viewport.Height;
+            int width = rtBlurredDepth.Width;
+            int height = rtBlurredDepth.Height;
 
             fxBlur.Parameters["fViewportDimensions"].SetValue(new Vector2(width, height));
             fxBlur.Parameters["fBlurriness"].SetValue(1.0f);
@@ -485,8 +486,8 @@ namespace Demo
             int height = graphics.GraphicsDevice.Viewport.Height;
 
             fxLighting.Parameters["fViewportDimensions"].SetValue(new Vector2(width, height));
-            fxLighting.Parameters["matViewProjection"].SetValue(matView);
-            fxLighting.Parameters["matView"].SetValue(matView * matProj);
+            fxLighting.Parameters["matViewProjection"].SetValue(matView * matProj);
+            fxLighting.Parameters["matView"].SetValue(matView);
             fxLighting.Parameters["normal_Tex"].SetValue(rtNormal.GetTexture());
             fxLighting.Parameters["position_Tex"].SetValue(rtDepth.GetTexture());
             fxLighting.Parameters["env_Tex"].SetValue(texEnv);
@@ -774,8 +775,9 @@ namespace Demo
             }
             
 
-            // A new declaration is created on every call.
-            VertexDeclaration vertDecl = new VertexDeclaration(device, VertexPositionTBNTexture.VertexElements);
+            // The declaration is created on the first call and kept.
+            if (vertDecl == null)
+                vertDecl = new VertexDeclaration(device, VertexPositionTBNTexture.VertexElements);
 
             device.RenderState.DepthBufferEnable = true;
             device.RenderState.DepthBufferWriteEnable = true;

@@ -367,8 +367,8 @@ namespace Demo
             graphics.GraphicsDevice.Vertices[0].SetSource(vbQuad, 0, VertexPositionColor.SizeInBytes);
             graphics.GraphicsDevice.VertexDeclaration = declQuad;
 
-            int w = graphics.GraphicsDevice.Viewport.Width;
-            int h = graphics.GraphicsDevice.Viewport.Height;
+            int w = rtBlurredDepth.Width;
+            int h = rtBlurredDepth.Height;
 
             fxBlur.Parameters["fViewportDimensions"].SetValue(new Vector2(w, h));
             fxBlur.Parameters["fBlurriness"].SetValue(1.0f);
@@ -481,12 +481,13 @@ namespace Demo
             device.RenderState.AlphaBlendEnable = false;
 
             // Elapsed time since the previous frame, scaled by 0.05 and truncated to whole
-            // milliseconds: a 20 ms frame gives 1 ms of animation. While not animating the player
-            // is advanced by zero so the pose holds.
+            // milliseconds: a 20 ms frame gives 1 ms of animation. The player advances once a
+            // frame, in the main view (dof); the cube faces and a frame while not animating advance
+            // it by zero so the pose holds.
             float d = time - lastTime;
             d *= 5.0E-2f;
 
-            TimeSpan stime = new TimeSpan(0, 0, 0, 0, isAnimating ? (int)d : 0);
+            TimeSpan stime = new TimeSpan(0, 0, 0, 0, isAnimating && dof ? (int)d : 0);
             animationPlayer.Update(stime, true, Matrix.Identity);
 
             Vector4[] bones = ConvertTo4x3(animationPlayer.GetSkinTransforms());

@@ -18,6 +18,9 @@ namespace Demo
 
         VertexPositionColor[] verts;
 
+        BasicEffect basicEffect2;
+        VertexDeclaration decl;
+
         public void drawSpline(GraphicsDeviceManager graphics, Matrix world, Matrix view, Matrix projection)
         {
             GraphicsDevice device = graphics.GraphicsDevice;
@@ -37,11 +40,14 @@ namespace Demo
                 verts[i] = new VertexPositionColor(v, Color.White);
             }
 
-            // A new effect, pool and declaration are created on every draw call.
-            EffectPool ep = new EffectPool();
+            // The effect, pool and declaration are created on the first draw call and kept.
+            if (basicEffect2 == null)
+            {
+                EffectPool ep = new EffectPool();
 
-            BasicEffect basicEffect2 = new BasicEffect(device, ep);
-            VertexDeclaration decl = new VertexDeclaration(device, VertexPositionColor.VertexElements);
+                basicEffect2 = new BasicEffect(device, ep);
+                decl = new VertexDeclaration(device, VertexPositionColor.VertexElements);
+            }
 
             basicEffect2.World = world;
             basicEffect2.View = view;

@@ -64,9 +64,9 @@ namespace Demo
                 current[i].destPos = i;
             }
 
-            // There is one swap per adjacent pair. A message of one character gives an empty swaps
-            // array: it has nothing to swap and is drawn as it is.
-            maxSwaps = goal.Length - 1;
+            // There is one swap per adjacent pair. A message of one character, or an empty one,
+            // gives an empty swaps array: it has nothing to swap and is drawn as it is.
+            maxSwaps = Math.Max(goal.Length - 1, 0);
             swaps = new int[maxSwaps];
 
             shuffleArray(current);

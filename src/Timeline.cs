@@ -30,9 +30,11 @@ namespace Demo
 
         protected abstract void addAllEvents();
 
+        // events of one time keep the order in which they were added
         public static int compareEventTimes(DemoEvent a, DemoEvent b)
         {
-            return a.time.CompareTo(b.time);
+            int byTime = a.time.CompareTo(b.time);
+            return byTime != 0 ? byTime : a.order.CompareTo(b.order);
         }
 
         protected void addEvent(long time, string name, eType type)

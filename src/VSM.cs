@@ -142,8 +142,9 @@ namespace Demo
 
         public void SetCamera(Matrix view, Matrix proj)
         {
-            // Takes the translation row of the view matrix as the position.
-            campos = new Vector3(view.M41, view.M42, view.M43);
+            // The eye is the translation row of the inverse view matrix.
+            Matrix inverse = Matrix.Invert(view);
+            campos = new Vector3(inverse.M41, inverse.M42, inverse.M43);
             this.view = view;
             viewproj = view * proj;
         }

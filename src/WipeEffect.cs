@@ -68,7 +68,7 @@ namespace Demo
 		// image upward.
 		if ((i % 2) == 0)
 		    spriteBatch.Draw(tex, new Rectangle(x, y, width/numSplit, height-y),
-			    new Rectangle(x, 0, width/numSplit, height), Color.White);
+			    new Rectangle(x, 0, width/numSplit, height-y), Color.White);
 		else
 		    spriteBatch.Draw(tex, new Rectangle(x, 0, width/numSplit, height-y),
 			    new Rectangle(x, 0, width/numSplit, height), Color.White);

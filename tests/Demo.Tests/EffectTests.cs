@@ -169,7 +169,7 @@ namespace Demo.Tests
         }
 
         [Fact]
-        public void aOneCharacterMessageIsDrawnAsItIs()
+        public void aOneCharacterOrEmptyMessageIsDrawnAsItIs()
         {
             DemoHarness h = new DemoHarness();
             DemoEffect text = start(h, "text", 0);
@@ -177,6 +177,10 @@ namespace Demo.Tests
             text.render(0);
             text.render(1000);
             Assert.Equal("A", drawnText(batch(text)));
+
+            send(text, 1000, E.TextMessage, "", null);
+            text.render(2000);
+            Assert.Empty(batch(text).Items);
         }
 
         [Fact]
@@ -194,6 +198,11 @@ namespace Demo.Tests
         {
             DemoHarness h = new DemoHarness();
             DemoEffect wipe = start(h, "wipe", 1000);
+
+            // an even column slides down whole: the part still on screen is not squashed
+            wipe.render(2000);
+            Assert.Equal(new Rectangle(0, 360, 320, 360), batch(wipe).Items[0].Destination);
+            Assert.Equal(new Rectangle(0, 0, 320, 360), batch(wipe).Items[0].Source.Value);
 
             wipe.render(3000);
             List<SpriteItem> columns = batch(wipe).Items;
@@ -295,6 +304,12 @@ namespace Demo.Tests
             bees.render(1000);
             Assert.Equal((first + 0.07f) % 1, positions[0] % 1, 4);
 
+            // the shadow helper's eye is where the bees' camera stands: at the origin of its view
+            Vector3 eye = DemoHarness.field<Vector3>(Demo.vsm, "campos"), seen;
+            Matrix view = DemoHarness.field<Matrix>(Demo.vsm, "view");
+            Vector3.Transform(ref eye, ref view, out seen);
+            Assert.InRange(seen.Length(), 0, 1e-3f);
+
             object cubes = DemoHarness.field<object>(bees, "lightCubes");
             IEnumerable<object> all = ((System.Collections.IEnumerable)cubes).Cast<object>();
             for (long t = 1100; t < 6000; t += 100)
@@ -353,6 +368,8 @@ namespace Demo.Tests
                 last = centre(boids);
             }
             Assert.True(following > 0);
+            Effect lighting = fx(metal, "fxLighting");
+            Assert.Equal(Matrix.Invert(lighting.Parameters["matView"].GetValueMatrix()), lighting.Parameters["matViewInverse"].GetValueMatrix());
             float together = spread(boids);
 
             DemoHarness.send(metal, t, E.BoidsBehaviour, 1);

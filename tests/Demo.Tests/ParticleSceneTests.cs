@@ -32,6 +32,14 @@ namespace Demo.Tests
             Assert.All(lights, p => Assert.InRange(p.Position.X, -1, 1));
             Assert.All(lights, p => Assert.InRange(p.Position.Z, -1, 1));
             Assert.InRange(lights[0].Position.Y, 5, 12);
+
+            // each sphere vertex's tangent frame turns with its meridian
+            VertexBuffer vb = DemoHarness.field<VertexBuffer>(tunnel, "vbSphere");
+            Assert.All((VertexPositionTBNTexture[])DemoHarness.field<Array>(vb, "data"), v =>
+            {
+                Assert.Equal(0, Vector3.Dot(v.Normal, v.Tangent), 5);
+                Assert.Equal(Vector3.Cross(v.Normal, v.Tangent), v.Binormal);
+            });
         }
 
         [Fact]

@@ -114,6 +114,8 @@ namespace Demo.Tests
             t.render(42713);
             Assert.False(splines.isActive);
             Assert.Equal(42713, flash.startTime);
+            // events of one time keep the order they were added in: claws selects camera 1, then shakes it
+            Assert.True(DemoHarness.field<bool>(DemoHarness.field<Camera>(t.effects["claws"], "currentCam"), "isShaking"));
 
             t.render(58969);
             Assert.Equal(58969, flash.startTime);
