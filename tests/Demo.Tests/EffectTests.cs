@@ -368,6 +368,7 @@ namespace Demo.Tests
                 last = centre(boids);
             }
             Assert.True(following > 0);
+            // the lighting pass gets the view under its own name, not the view-projection
             Effect lighting = fx(metal, "fxLighting");
             Assert.Equal(Matrix.Invert(lighting.Parameters["matView"].GetValueMatrix()), lighting.Parameters["matViewInverse"].GetValueMatrix());
             float together = spread(boids);
