@@ -163,8 +163,8 @@ namespace Demo
         public override void init(long time)
         {
             base.init(time);
-            lastTime = (long)time;
-            landTime = (long)time;
+            lastTime = time;
+            landTime = time;
 
             beePos = new Vector3(0, 10, 0);
 			beeTarget = new Vector3(0, 10, -1);
@@ -318,8 +318,8 @@ namespace Demo
 					// the generated vertices.
 					if(i < GRID_SIZE - 1 && j < GRID_SIZE - 1)
 					{
-						indices[ib++] = (uint)(( (id - 1) )); indices[ib++] = (uint)(( (id - 2) )); indices[ib++] = (uint)(( (id - 5) ));
-						indices[ib++] = (uint)(( (id - 5) )); indices[ib++] = (uint)(( (id + 8) )); indices[ib++] = (uint)(( (id - 1)  ));
+						indices[ib++] = (uint)(id - 1); indices[ib++] = (uint)(id - 2); indices[ib++] = (uint)(id - 5);
+						indices[ib++] = (uint)(id - 5); indices[ib++] = (uint)(id + 8); indices[ib++] = (uint)(id - 1);
 					}
 					
 				}
@@ -531,7 +531,7 @@ namespace Demo
 			base.render(time);
 			
 			// Seconds since the effect started; these drive the scripted cameras.
-			float t = (float)(time - startTime) / (1000);
+			float t = (float)(time - startTime) / 1000;
 
             cams[0].pos = new Vector3((float)Math.Sin(t/4) * 8, 4, 16);
             cams[0].target = new Vector3(0, 3, 0);

@@ -70,7 +70,7 @@ namespace Demo
                     break;
                 case eType.FlashFadeDirection:
                         // Any value other than exactly 1 selects fade-out.
-                        fadeIn = (ev.par1 == 1) ? true : false;
+                        fadeIn = ev.par1 == 1;
                     break;
                 case eType.FlashColor:
                         fadeCol = new Vector4(ev.par1, ev.par2, ev.par3, ev.par4);
@@ -78,7 +78,7 @@ namespace Demo
                 case eType.SetInterpolator:
                     // Once an interpolator is set it overrides duration and fadeIn until reset
                     // clears it.
-                    interpolator = (Interpolator)ev.subEffParam;
+                    interpolator = ev.subEffParam;
                     break;
             }
         }

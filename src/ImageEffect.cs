@@ -48,7 +48,7 @@ namespace Demo
                         blendMode = SpriteBlendMode.Additive;
                     break;
                 case eType.SetInterpolator:
-                    interpolator = (Interpolator)ev.subEffParam;
+                    interpolator = ev.subEffParam;
                     break;
                 case eType.SetTexture:
                     textures.TryGetValue(ev.sParam, out currentTex);

@@ -431,7 +431,7 @@ namespace Demo
             Matrix matViewFlip = Matrix.CreateRotationX((float)Math.PI / 2);
             Matrix matView = cams[0].getMatrix(time);
             // The near plane reuses RADIUS (0.1) and the far plane is 100.
-            Matrix matProj = Matrix.CreatePerspectiveFieldOfView((float)1.0f, (float)graphics.GraphicsDevice.Viewport.Width / (float)graphics.GraphicsDevice.Viewport.Height, RADIUS, 100);
+            Matrix matProj = Matrix.CreatePerspectiveFieldOfView(1.0f, (float)graphics.GraphicsDevice.Viewport.Width / (float)graphics.GraphicsDevice.Viewport.Height, RADIUS, 100);
 
             Matrix[] bones = new Matrix[model.Bones.Count];
             model.CopyAbsoluteBoneTransformsTo(bones);
@@ -619,7 +619,7 @@ namespace Demo
                             // The weight falls from 1 at zero distance to 0 at safeDist, so close
                             // neighbours push hardest. The subtraction points the push away from
                             // the neighbour.
-                            inRepulsion -= diff1 * ((float)(safeDist2 - leng) / safeDist2);
+                            inRepulsion -= diff1 * ((safeDist2 - leng) / safeDist2);
                         }
                     }
 
@@ -639,7 +639,7 @@ namespace Demo
                     if (leng < obs2)
                     {
                         diff.Normalize();
-                        inRepulsion -= diff * ((float)(obs2 - leng) / obs2);
+                        inRepulsion -= diff * ((obs2 - leng) / obs2);
                     }                    
                 }
 
@@ -664,7 +664,7 @@ namespace Demo
                     if (leng < obs2)
                     {
                         diff.Normalize();
-                        inRepulsion -= diff * ((float)(obs2 - leng) / obs2);
+                        inRepulsion -= diff * ((obs2 - leng) / obs2);
                     }
                 }
 
@@ -748,7 +748,7 @@ namespace Demo
             if (cyl.Radius > 0 && diff.LengthSquared() > obs2) return Vector2.Zero;
             if (cyl.Radius < 0 && diff.LengthSquared() < obs2) return Vector2.Zero;
             diff.Normalize();
-            Vector2 res = diff *  (float)((obstacleRad-diff.Length())/obstacleRad);
+            Vector2 res = diff * ((obstacleRad-diff.Length())/obstacleRad);
 
 
             return res;

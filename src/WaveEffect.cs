@@ -105,7 +105,7 @@ namespace Demo
                 graphics.GraphicsDevice.ResolveRenderTarget(0);
             }
 
-            graphics.GraphicsDevice.SetRenderTarget(0, (RenderTarget2D)null);
+            graphics.GraphicsDevice.SetRenderTarget(0, null);
 
             int width = graphics.GraphicsDevice.Viewport.Width;
             int height = graphics.GraphicsDevice.Viewport.Height;
@@ -215,7 +215,7 @@ namespace Demo
                 graphics.GraphicsDevice.ResolveRenderTarget(0);
             }
 
-            graphics.GraphicsDevice.SetRenderTarget(0, (RenderTarget2D)null);
+            graphics.GraphicsDevice.SetRenderTarget(0, null);
 
             landHeight = 0f;
             landSpeed = 1f;
@@ -596,7 +596,7 @@ namespace Demo
             renderReflection(time - startTime, matView, matProj);
 
             // Render the real image
-            graphics.GraphicsDevice.SetRenderTarget(0, (RenderTarget2D)null);
+            graphics.GraphicsDevice.SetRenderTarget(0, null);
             graphics.GraphicsDevice.Clear(Color.CornflowerBlue);
             renderSurface(matView, matProj);
             renderObjects(time - startTime, matView, matProj, true);
