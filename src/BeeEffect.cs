@@ -739,21 +739,20 @@ namespace Demo
 
 			foreach (Matrix m in bones)
 			{
-				Matrix t = m;
-				transposed[index].X = t.M11;
-				transposed[index].Y = t.M21;
-				transposed[index].Z = t.M31;
-				transposed[index].W = t.M41;
+				transposed[index].X = m.M11;
+				transposed[index].Y = m.M21;
+				transposed[index].Z = m.M31;
+				transposed[index].W = m.M41;
 				++index;
-				transposed[index].X = t.M12;
-				transposed[index].Y = t.M22;
-				transposed[index].Z = t.M32;
-				transposed[index].W = t.M42;
+				transposed[index].X = m.M12;
+				transposed[index].Y = m.M22;
+				transposed[index].Z = m.M32;
+				transposed[index].W = m.M42;
 				++index;
-				transposed[index].X = t.M13;
-				transposed[index].Y = t.M23;
-				transposed[index].Z = t.M33;
-				transposed[index].W = t.M43;
+				transposed[index].X = m.M13;
+				transposed[index].Y = m.M23;
+				transposed[index].Z = m.M33;
+				transposed[index].W = m.M43;
 				++index;
 			}
 

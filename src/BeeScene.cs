@@ -159,21 +159,20 @@ namespace Demo
             int o = 0;
             foreach (Matrix m in bones)
             {
-                Matrix mt = m;
-                ret[o].X = mt.M11;
-                ret[o].Y = mt.M21;
-                ret[o].Z = mt.M31;
-                ret[o].W = mt.M41;
+                ret[o].X = m.M11;
+                ret[o].Y = m.M21;
+                ret[o].Z = m.M31;
+                ret[o].W = m.M41;
                 o++;
-                ret[o].X = mt.M12;
-                ret[o].Y = mt.M22;
-                ret[o].Z = mt.M32;
-                ret[o].W = mt.M42;
+                ret[o].X = m.M12;
+                ret[o].Y = m.M22;
+                ret[o].Z = m.M32;
+                ret[o].W = m.M42;
                 o++;
-                ret[o].X = mt.M13;
-                ret[o].Y = mt.M23;
-                ret[o].Z = mt.M33;
-                ret[o].W = mt.M43;
+                ret[o].X = m.M13;
+                ret[o].Y = m.M23;
+                ret[o].Z = m.M33;
+                ret[o].W = m.M43;
                 o++;
             }
             return ret;

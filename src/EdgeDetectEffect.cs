@@ -70,12 +70,12 @@ namespace Demo
             vbQuad = new VertexBuffer(graphics.GraphicsDevice,
                 4 * VertexPositionColor.SizeInBytes,
                 ResourceUsage.WriteOnly);
-            VertexPositionColor[] __Vertices = new VertexPositionColor[4];
-            __Vertices[0].Position = new Vector3(-1.0f, -1.0f, 0.0f);
-            __Vertices[1].Position = new Vector3(-1.0f, 1.0f, 0.0f);
-            __Vertices[2].Position = new Vector3(1.0f, 1.0f, 0.0f);
-            __Vertices[3].Position = new Vector3(1.0f, -1.0f, 0.0f);
-            vbQuad.SetData(__Vertices);
+            VertexPositionColor[] vertices = new VertexPositionColor[4];
+            vertices[0].Position = new Vector3(-1.0f, -1.0f, 0.0f);
+            vertices[1].Position = new Vector3(-1.0f, 1.0f, 0.0f);
+            vertices[2].Position = new Vector3(1.0f, 1.0f, 0.0f);
+            vertices[3].Position = new Vector3(1.0f, -1.0f, 0.0f);
+            vbQuad.SetData(vertices);
 
             declQuad = new VertexDeclaration(graphics.GraphicsDevice,
                                     VertexPositionColor.VertexElements);

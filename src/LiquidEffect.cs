@@ -412,9 +412,8 @@ namespace Demo
             Vector4[] s = new Vector4[bones.Length * 3];
 
             int j = 0;
-            foreach (Matrix m0 in bones)
+            foreach (Matrix m in bones)
             {
-                Matrix m = m0;
                 s[j].X = m.M11;
                 s[j].Y = m.M21;
                 s[j].Z = m.M31;
