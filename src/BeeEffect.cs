@@ -191,9 +191,9 @@ namespace Demo
 			// Each cell emits 12 vertices and at most 24 indices, so 150 * 150 cells need 270000
 			// vertices and 540000 indices. These fit in 4 * tris and 6 * tris exactly.
 			int tris = 90000;
-			int id, ib, n1;
+			int id, ib, iw;
 			id = 0; ib = 0;
-			n1 = 0;
+			iw = 0;
 			VertexPositionTBNTexture[] vpbn = new VertexPositionTBNTexture[4 * tris];
 			uint[] indices = new uint[6 * tris];
 			uint[] wireIndices = new uint[6 * tris];
@@ -226,10 +226,10 @@ namespace Demo
 
 					indices[ib++] = (uint)id; indices[ib++] = (uint)(id + 1); indices[ib++] = (uint)(id + 2);
 					indices[ib++] = (uint)(id + 2); indices[ib++] = (uint)(id + 3); indices[ib++] = (uint)(id);
-					wireIndices[n1++] = (uint)id; wireIndices[n1++] = (uint)(id + 1);
-					wireIndices[n1++] = (uint)(id + 1); wireIndices[n1++] = (uint)(id + 2);
-					wireIndices[n1++] = (uint)(id + 2); wireIndices[n1++] = (uint)(id + 3);
-					wireIndices[n1++] = (uint)(id + 3); wireIndices[n1++] = (uint)(id);
+					wireIndices[iw++] = (uint)id; wireIndices[iw++] = (uint)(id + 1);
+					wireIndices[iw++] = (uint)(id + 1); wireIndices[iw++] = (uint)(id + 2);
+					wireIndices[iw++] = (uint)(id + 2); wireIndices[iw++] = (uint)(id + 3);
+					wireIndices[iw++] = (uint)(id + 3); wireIndices[iw++] = (uint)(id);
 					
 					id += 4;
 
@@ -272,8 +272,8 @@ namespace Demo
 					}
 					indices[ib++] = (uint)id; indices[ib++] = (uint)(id + 1); indices[ib++] = (uint)(id + 2);
 					indices[ib++] = (uint)(id + 2); indices[ib++] = (uint)(id + 3); indices[ib++] = (uint)(id);
-					wireIndices[n1++] = (uint)(id + 1); wireIndices[n1++] = (uint)(id + 2);
-					wireIndices[n1++] = (uint)(id + 3); wireIndices[n1++] = (uint)(id);
+					wireIndices[iw++] = (uint)(id + 1); wireIndices[iw++] = (uint)(id + 2);
+					wireIndices[iw++] = (uint)(id + 3); wireIndices[iw++] = (uint)(id);
 
 					id += 4;
 
@@ -310,7 +310,7 @@ namespace Demo
 					}
 					indices[ib++] = (uint)id; indices[ib++] = (uint)(id + 1); indices[ib++] = (uint)(id + 2);
 					indices[ib++] = (uint)(id + 2); indices[ib++] = (uint)(id + 3); indices[ib++] = (uint)(id);
-					wireIndices[n1++] = (uint)id; wireIndices[n1++] = (uint)(id + 1);
+					wireIndices[iw++] = (uint)id; wireIndices[iw++] = (uint)(id + 1);
 					id += 4;
 
 					// These two triangles index vertices of the neighbouring cells (id + 8 is in
@@ -332,9 +332,9 @@ namespace Demo
 			ibCubes = new IndexBuffer(graphics.GraphicsDevice, 4 * ib, ResourceUsage.WriteOnly, IndexElementSize.ThirtyTwoBits);
 			ibCubes.SetData<uint>(indices, 0, ib, SetDataOptions.None);
 			cubesIndexCount = ib;
-			ibCubesWire = new IndexBuffer(graphics.GraphicsDevice, 4 * n1, ResourceUsage.WriteOnly, IndexElementSize.ThirtyTwoBits);
-			ibCubesWire.SetData<uint>(wireIndices, 0, n1, SetDataOptions.None);
-			cubesWireIndexCount = n1;
+			ibCubesWire = new IndexBuffer(graphics.GraphicsDevice, 4 * iw, ResourceUsage.WriteOnly, IndexElementSize.ThirtyTwoBits);
+			ibCubesWire.SetData<uint>(wireIndices, 0, iw, SetDataOptions.None);
+			cubesWireIndexCount = iw;
 			declCubes = new VertexDeclaration(graphics.GraphicsDevice, VertexPositionTBNTexture.VertexElements);
 
 			fxCubes = content.Load<Effect>("Content/Effects/Cubes");
@@ -474,7 +474,7 @@ namespace Demo
 			beePositions = new List<float>();
 			// The fixed seed makes the bee paths the same on every run, while `random` still
 			// varies the cubes.
-			Random random2 = new Random(1338);
+			Random pathRandom = new Random(1338);
 			for(int i = 0; i < 37; i++)
 			{
 				Spline spline = new Spline();
@@ -484,16 +484,16 @@ namespace Demo
 				Vector3 start = new Vector3(-90 + 9 * i, 26, -335);
 				while (spline.controlPoints.Count < 32)
 				{
-					float x = random2.Next(-5, 5);
-					float y = random2.Next(-1, 3);
-					float z = random2.Next(14, 20);
+					float x = pathRandom.Next(-5, 5);
+					float y = pathRandom.Next(-1, 3);
+					float z = pathRandom.Next(14, 20);
 					Vector3 next = start + new Vector3(x, y, z);
 					start = next;
 					spline.addPoint(next);
 					
 				}
 				// Each bee starts at a random phase in 0..0.99 along its path.
-				float position = random2.Next(100) / 100.0f;
+				float position = pathRandom.Next(100) / 100.0f;
 				beePositions.Add(position);
 				beePaths.Add(spline);
 			}

@@ -106,16 +106,16 @@ namespace Demo
         public Matrix getMatrix(long time)
         {
             // Calculate spline position
-            float pos2 = (time - startTime) / 1000f * speed;
+            float splinePos = (time - startTime) / 1000f * speed;
             // One spline pass takes 1000 / speed ms. Without looping the position stops at the
             // last frame (1). For example, 2500 ms at speed 1 gives 2.5, which is clamped to 1.
-            if (!isLooping && pos2 > 1)
-                pos2 = 1;
+            if (!isLooping && splinePos > 1)
+                splinePos = 1;
 
             if (mode != Mode.Manual)
             {
                 if (posSpline.controlPoints.Count > 0)
-                    pos = posSpline.getValue(pos2);
+                    pos = posSpline.getValue(splinePos);
                 else
                     pos = new Vector3(0, 0, -1);
 
@@ -124,14 +124,14 @@ namespace Demo
                 if (mode == Mode.Free)
                 {
                     if (posSpline.controlPoints.Count > 0)
-                        target = posSpline.getValue(pos2 + 0.0001f);
+                        target = posSpline.getValue(splinePos + 0.0001f);
                     else
                         target = Vector3.Zero;
                 }
                 else
                 {
                     if (targetSpline.controlPoints.Count > 0)
-                        target = targetSpline.getValue(pos2);
+                        target = targetSpline.getValue(splinePos);
                     else
                         target = Vector3.Zero;
                 }
@@ -144,12 +144,12 @@ namespace Demo
                 // A shake runs for 1000 / shakeSpeed ms. Five cosine cycles decay with 1 - t²,
                 // reaching 0 at t = 1. The shake is never switched off, but after that point it
                 // adds nothing.
-                float shake2 = (time - startShakeTime) / 1000f * shakeSpeed;
-                if (shake2 > 1f)
-                    shake2 = 1f;
+                float shakeProgress = (time - startShakeTime) / 1000f * shakeSpeed;
+                if (shakeProgress > 1f)
+                    shakeProgress = 1f;
 
-                float y = (float)Math.Cos(shake2 * 5 * MathHelper.TwoPi);
-                y *= (1f - shake2 * shake2);
+                float y = (float)Math.Cos(shakeProgress * 5 * MathHelper.TwoPi);
+                y *= (1f - shakeProgress * shakeProgress);
                 y *= shakeAmplitude;
 
                 shakePos = new Vector3(0, y, 0);

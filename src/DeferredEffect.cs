@@ -219,12 +219,12 @@ namespace Demo
                 // randTemp blends from warm (0) to cold (1). randBright then blends from white to
                 // that tint, and the sqrt pushes it towards the tint. For example, randBright = 0
                 // gives pure white and randBright = 1 gives the full tint.
-                Vector3 crazy = new Vector3(MathHelper.Lerp(1.0f, 0.25f, randTemp),
+                Vector3 tint = new Vector3(MathHelper.Lerp(1.0f, 0.25f, randTemp),
                                             MathHelper.Lerp(0.5f, 0.25f, randTemp),
                                             MathHelper.Lerp(0.25f, 1.0f, randTemp));
-                lights[i].colour.X = MathHelper.Lerp(1.0f, crazy.X, randBright);
-                lights[i].colour.Y = MathHelper.Lerp(1.0f, crazy.Y, randBright);
-                lights[i].colour.Z = MathHelper.Lerp(1.0f, crazy.Z, randBright);
+                lights[i].colour.X = MathHelper.Lerp(1.0f, tint.X, randBright);
+                lights[i].colour.Y = MathHelper.Lerp(1.0f, tint.Y, randBright);
+                lights[i].colour.Z = MathHelper.Lerp(1.0f, tint.Z, randBright);
                 // Doubling lets a channel reach 2 before the fade factor in drawLights is applied.
                 lights[i].colour *= 2.0f;
 
@@ -511,9 +511,9 @@ namespace Demo
                 for (int i = 0; i < list.Size; i++)
                 {
                     // each sphere requires transformation matrices to be set
-                    Matrix connectors = Matrix.CreateScale(list[i].W) * Matrix.CreateTranslation(list[i].X, list[i].Y, list[i].Z);
-                    effect.Parameters["matWorldViewProjection"].SetValue(connectors * matWorldViewProj);
-                    effect.Parameters["matWorldView"].SetValue(connectors * matWorldView);
+                    Matrix sphereWorld = Matrix.CreateScale(list[i].W) * Matrix.CreateTranslation(list[i].X, list[i].Y, list[i].Z);
+                    effect.Parameters["matWorldViewProjection"].SetValue(sphereWorld * matWorldViewProj);
+                    effect.Parameters["matWorldView"].SetValue(sphereWorld * matWorldView);
                     effect.CommitChanges();
 
                     // draw sphere
@@ -537,19 +537,19 @@ namespace Demo
                     // perpendicular to the bar that is then scaled to the radius. A bar parallel
                     // to Y would make this zero and the normalise would fail. Every bar here is
                     // horizontal, so this gives UnitY times the radius.
-                    Vector3 yifted = Vector3.UnitY - delta.Y / Vector3.Dot(delta, delta) * delta;
-                    yifted.Normalize();
-                    yifted *= listCyl[i].Radius;
+                    Vector3 up = Vector3.UnitY - delta.Y / Vector3.Dot(delta, delta) * delta;
+                    up.Normalize();
+                    up *= listCyl[i].Radius;
                     // The cross product of the unit axis and a perpendicular vector of length r
                     // has length r. This makes the second cross-section axis.
-                    Vector3 xcross = Vector3.Cross(deltaNormalised, yifted);
+                    Vector3 xcross = Vector3.Cross(deltaNormalised, up);
 
                     Vector3 start = listCyl[i].StartPoint;
                     // The rows map the unit cylinder: X goes to xcross, Y to the full segment, Z
-                    // to yifted, and the origin to the start point.
+                    // to up, and the origin to the start point.
                     Matrix world = new Matrix(xcross.X, xcross.Y, xcross.Z, 0.0f,
                                               delta.X, delta.Y, delta.Z, 0.0f,
-                                              yifted.X, yifted.Y, yifted.Z, 0.0f,
+                                              up.X, up.Y, up.Z, 0.0f,
                                               start.X, start.Y, start.Z, 1.0f);
                     effect.Parameters["matWorldViewProjection"].SetValue(world * matWorldViewProj);
                     effect.Parameters["matWorldView"].SetValue(world * matWorldView);

@@ -280,10 +280,10 @@ namespace Demo
                 pass.Begin();                
                 for (int i = 0; i < boids.Length; i++)
                 {
-                    Matrix matRot = Matrix.CreateScale(SPHERE_RADIUS) * Matrix.CreateTranslation(new Vector3(boids[i].p, 0));
+                    Matrix matWorld = Matrix.CreateScale(SPHERE_RADIUS) * Matrix.CreateTranslation(new Vector3(boids[i].p, 0));
 
-                    effect.Parameters["matWorldViewProjection"].SetValue(matRot * matViewProj);
-                    effect.Parameters["matWorldView"].SetValue(matRot * matView);
+                    effect.Parameters["matWorldViewProjection"].SetValue(matWorld * matViewProj);
+                    effect.Parameters["matWorldView"].SetValue(matWorld * matView);
                     effect.CommitChanges();
 
                     // The vertex count (SLICE_COUNT + 1) * (SECTOR_COUNT + 1) is 153, equal to the
@@ -470,14 +470,14 @@ namespace Demo
 
             // The ground quad is scaled by 150 and tiled 200 times, so one texture tile covers 1.5
             // units.
-            Matrix matSky = Matrix.CreateScale(150) * Matrix.CreateRotationX((float)-Math.PI / 2) * Matrix.CreateTranslation(0, -0.5f, 0);
+            Matrix matGround = Matrix.CreateScale(150) * Matrix.CreateRotationX((float)-Math.PI / 2) * Matrix.CreateTranslation(0, -0.5f, 0);
 
             obstacleEffect.Parameters["bump_Tex"].SetValue(bumpTex);
             obstacleEffect.Parameters["reflection_Tex"].SetValue(texSkybox);
-            obstacleEffect.Parameters["matView"].SetValue(matSky * matView);
-            obstacleEffect.Parameters["matViewProjection"].SetValue(matSky * matView * matProj);
+            obstacleEffect.Parameters["matView"].SetValue(matGround * matView);
+            obstacleEffect.Parameters["matViewProjection"].SetValue(matGround * matView * matProj);
             obstacleEffect.Parameters["fColour"].SetValue(new Vector4(0, 0, 0, 1));
-            drawQuad(graphics, obstacleEffect, matSky, 200);
+            drawQuad(graphics, obstacleEffect, matGround, 200);
 
             // DEFERRED LIGHTING
             graphics.GraphicsDevice.Vertices[0].SetSource(vbQuad, 0, VertexPositionColor.SizeInBytes);

@@ -292,12 +292,11 @@ namespace Demo
                 pass.Begin();
                 for (int i = 0; i < particles.Length; i++)
                 {
-                    // Each particle is a scaled copy of the unit sphere, so this is a world
-                    // matrix, not a full world-view-projection; the view and projection are
-                    // multiplied on the next lines.
-                    Matrix wvp = Matrix.CreateScale(SPHERE_RADIUS) * Matrix.CreateTranslation(particles[i].Position);
-                    effect.Parameters["matWorldViewProjection"].SetValue(wvp * matViewProj);
-                    effect.Parameters["matWorldView"].SetValue(wvp * matView);
+                    // Each particle is a scaled copy of the unit sphere; the view and
+                    // projection are multiplied on the next lines.
+                    Matrix world = Matrix.CreateScale(SPHERE_RADIUS) * Matrix.CreateTranslation(particles[i].Position);
+                    effect.Parameters["matWorldViewProjection"].SetValue(world * matViewProj);
+                    effect.Parameters["matWorldView"].SetValue(world * matView);
                     // Parameters change inside an active pass, so CommitChanges is needed before
                     // every draw for the new matrices to take effect.
                     effect.CommitChanges();

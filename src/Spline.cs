@@ -18,7 +18,7 @@ namespace Demo
 
         VertexPositionColor[] verts;
 
-        BasicEffect basicEffect2;
+        BasicEffect basicEffect;
         VertexDeclaration decl;
 
         public void drawSpline(GraphicsDeviceManager graphics, Matrix world, Matrix view, Matrix projection)
@@ -41,32 +41,32 @@ namespace Demo
             }
 
             // The effect, pool and declaration are created on the first draw call and kept.
-            if (basicEffect2 == null)
+            if (basicEffect == null)
             {
                 EffectPool ep = new EffectPool();
 
-                basicEffect2 = new BasicEffect(device, ep);
+                basicEffect = new BasicEffect(device, ep);
                 decl = new VertexDeclaration(device, VertexPositionColor.VertexElements);
             }
 
-            basicEffect2.World = world;
-            basicEffect2.View = view;
-            basicEffect2.Projection = projection;
+            basicEffect.World = world;
+            basicEffect.View = view;
+            basicEffect.Projection = projection;
             device.RenderState.DepthBufferEnable = true;
             device.RenderState.DepthBufferWriteEnable = true;
             device.RenderState.AlphaBlendEnable = false;
             device.VertexDeclaration = decl;
 
 
-            basicEffect2.Begin();
-            foreach (EffectPass pass in basicEffect2.CurrentTechnique.Passes)
+            basicEffect.Begin();
+            foreach (EffectPass pass in basicEffect.CurrentTechnique.Passes)
             {
                 pass.Begin();
                 graphics.GraphicsDevice.DrawUserPrimitives(PrimitiveType.LineStrip, verts, 0, verts.Length - 1);
                 pass.End();
 
             }
-            basicEffect2.End();
+            basicEffect.End();
         }
 
         public Spline()

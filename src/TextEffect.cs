@@ -115,11 +115,11 @@ namespace Demo
         {
             int temp = 0;
 
-            List<int> synctext = new List<int>();
+            List<int> positions = new List<int>();
 
             for (int i = 0; i < maxSwaps; i++)
             {
-                synctext.Add(i);
+                positions.Add(i);
             }
             // The seed is fixed, so every run and every restart produces the same scramble.
             Random rand = new Random(1337);
@@ -128,9 +128,9 @@ namespace Demo
             // neighbour. Every position is used exactly once, in random order.
             for (int i = 0; i < maxSwaps; i++)
             {
-                int randIndex = rand.Next(synctext.Count);
-                temp = synctext[randIndex];
-                synctext.RemoveAt(randIndex);
+                int randIndex = rand.Next(positions.Count);
+                temp = positions[randIndex];
+                positions.RemoveAt(randIndex);
 
                 // The swaps are recorded so that render can undo them in reverse, which turns the
                 // scramble back into the goal text.
