@@ -17,11 +17,6 @@ namespace Demo
         #region Private Vars
         // geometry and scene constants
         private const int SLICE_COUNT = 8;
-        /// <summary>
-        /// Each leaf of AddCrosses puts one sphere and six bars in its band, so this many leaves
-        /// set the obstacle count. The count is 3^(power-1): power 2 gives 3 bands, 3 spheres and
-        /// 18 bars.
-        /// </summary>
         private const int SECTOR_COUNT = 16;
         private const int LIGHT_COUNT = 640;
         private const float COLLISION_RADIUS = 0.01f;
@@ -31,6 +26,10 @@ namespace Demo
         /// fades to zero at both ends.
         /// </summary>
         private const float LIGHT_FALL_HEIGHT = 12.0f;
+        /// <summary>
+        /// AddCrosses splits the shaft into 3^(power-1) bands, and each leaf puts one sphere and
+        /// six bars in its band: power 2 gives 3 bands, 3 spheres and 18 bars.
+        /// </summary>
         private const int CROSS_POWER3 = 2;
 
         RenderTarget2D rtPosition;
@@ -270,7 +269,7 @@ namespace Demo
             particlePhysics.BoundingBox.Planes.Push(new Vector4[] { new Vector4(0.0f, 0.0f, 1.0f, 1.0f) });
             particlePhysics.BoundingBox.Planes.Push(new Vector4[] { new Vector4(0.0f, 0.0f, -1.0f, 1.0f) });
             // The crosses span the full fall range from -12 to 12.
-            particlePhysics.BoundingBox.BBoxes.Push(AddCrosses(2, -LIGHT_FALL_HEIGHT, LIGHT_FALL_HEIGHT));
+            particlePhysics.BoundingBox.BBoxes.Push(AddCrosses(CROSS_POWER3, -LIGHT_FALL_HEIGHT, LIGHT_FALL_HEIGHT));
             // Called after all planes and nested boxes have been pushed.
             particlePhysics.BoundingBox.ExpandBBox();
 
@@ -307,55 +306,55 @@ namespace Demo
             batch = new SpriteBatch(graphics.GraphicsDevice);
 
             // geometry arrays
-            VertexPositionTBNTexture[] vertTmp = new VertexPositionTBNTexture[9 * 16 + 9];
-            UInt16[] indTmp = new UInt16[8 * 6 * 16];
+            VertexPositionTBNTexture[] vertTmp = new VertexPositionTBNTexture[(SLICE_COUNT + 1) * (SECTOR_COUNT + 1)];
+            UInt16[] indTmp = new UInt16[SLICE_COUNT * 6 * SECTOR_COUNT];
 
             // generate sphere geometry
-            for (int i = 0; i <= 8; i++)
+            for (int i = 0; i <= SLICE_COUNT; i++)
             {
                 // Builds the first meridian as a half circle from the south pole (i = 0) to the
                 // north pole (i = 8) in the XY plane. The position is a unit vector, so it doubles
                 // as the normal.
-                vertTmp[i].Position = new Vector3((float)Math.Sin(Math.PI * i / 8), -(float)Math.Cos(Math.PI * i / 8), 0.0f);
+                vertTmp[i].Position = new Vector3((float)Math.Sin(Math.PI * i / SLICE_COUNT), -(float)Math.Cos(Math.PI * i / SLICE_COUNT), 0.0f);
                 vertTmp[i].Normal = vertTmp[i].Position;
                 vertTmp[i].Tangent = new Vector3(0.0f, 0.0f, -1.0f);
                 vertTmp[i].Binormal = Vector3.Cross(vertTmp[i].Normal, vertTmp[i].Tangent);
-                vertTmp[i].TextureCoordinate = new Vector2(0.0f, 1.0f - i / 8.0f);
+                vertTmp[i].TextureCoordinate = new Vector2(0.0f, 1.0f - i / (float)SLICE_COUNT);
 
                 // This copy is the seam meridian. It shares positions with the first but has U =
                 // 1.
-                vertTmp[i + 9 * 16] = vertTmp[i];
-                vertTmp[i + 9 * 16].TextureCoordinate.X = 1.0f;
+                vertTmp[i + (SLICE_COUNT + 1) * SECTOR_COUNT] = vertTmp[i];
+                vertTmp[i + (SLICE_COUNT + 1) * SECTOR_COUNT].TextureCoordinate.X = 1.0f;
             }
-            for (int j = 1; j < 16; j++)
+            for (int j = 1; j < SECTOR_COUNT; j++)
             {
-                for (int i = 0; i <= 8; i++)
+                for (int i = 0; i <= SLICE_COUNT; i++)
                 {
                     // Rotates the first meridian about Y by j * 22.5 degrees.
-                    vertTmp[i + 9 * j].Position = new Vector3(vertTmp[i].Position.X * (float)Math.Cos(Math.PI * 2.0 * j / 16),
+                    vertTmp[i + (SLICE_COUNT + 1) * j].Position = new Vector3(vertTmp[i].Position.X * (float)Math.Cos(Math.PI * 2.0 * j / SECTOR_COUNT),
                                                               vertTmp[i].Position.Y,
-                                                              vertTmp[i].Position.X * -(float)Math.Sin(Math.PI * 2.0 * j / 16));
-                    vertTmp[i + 9 * j].Normal = vertTmp[i + 9 * j].Position;
-                    vertTmp[i + 9 * j].Tangent = new Vector3(-(float)Math.Sin(Math.PI * 2.0 * j / 16),
+                                                              vertTmp[i].Position.X * -(float)Math.Sin(Math.PI * 2.0 * j / SECTOR_COUNT));
+                    vertTmp[i + (SLICE_COUNT + 1) * j].Normal = vertTmp[i + (SLICE_COUNT + 1) * j].Position;
+                    vertTmp[i + (SLICE_COUNT + 1) * j].Tangent = new Vector3(-(float)Math.Sin(Math.PI * 2.0 * j / SECTOR_COUNT),
                                                              0.0f,
-                                                             -(float)Math.Cos(Math.PI * 2.0 * j / 16));
-                    vertTmp[i + 9 * j].Binormal = Vector3.Cross(vertTmp[i + 9 * j].Normal, vertTmp[i + 9 * j].Tangent);
-                    vertTmp[i + 9 * j].TextureCoordinate = new Vector2(j / 16.0f, 1.0f - i / 8.0f);
+                                                             -(float)Math.Cos(Math.PI * 2.0 * j / SECTOR_COUNT));
+                    vertTmp[i + (SLICE_COUNT + 1) * j].Binormal = Vector3.Cross(vertTmp[i + (SLICE_COUNT + 1) * j].Normal, vertTmp[i + (SLICE_COUNT + 1) * j].Tangent);
+                    vertTmp[i + (SLICE_COUNT + 1) * j].TextureCoordinate = new Vector2(j / (float)SECTOR_COUNT, 1.0f - i / (float)SLICE_COUNT);
                 }
             }
             int indCount = 0;
-            for (int j = 0; j < 16; j++)
+            for (int j = 0; j < SECTOR_COUNT; j++)
             {
-                for (int i = 0; i < 8; i ++)
+                for (int i = 0; i < SLICE_COUNT; i ++)
                 {
                     // Two triangles per quad between meridians j and j+1. Column j+1 = 16 is the
                     // seam copy.
-                    indTmp[indCount++] = (UInt16)(i + j * 9);
-                    indTmp[indCount++] = (UInt16)((i + 1) + j * 9);
-                    indTmp[indCount++] = (UInt16)((i + 1) + (j + 1) * 9);
-                    indTmp[indCount++] = (UInt16)((i + 1) + (j + 1) * 9);
-                    indTmp[indCount++] = (UInt16)(i + (j + 1) * 9);
-                    indTmp[indCount++] = (UInt16)(i + j * 9);
+                    indTmp[indCount++] = (UInt16)(i + j * (SLICE_COUNT + 1));
+                    indTmp[indCount++] = (UInt16)((i + 1) + j * (SLICE_COUNT + 1));
+                    indTmp[indCount++] = (UInt16)((i + 1) + (j + 1) * (SLICE_COUNT + 1));
+                    indTmp[indCount++] = (UInt16)((i + 1) + (j + 1) * (SLICE_COUNT + 1));
+                    indTmp[indCount++] = (UInt16)(i + (j + 1) * (SLICE_COUNT + 1));
+                    indTmp[indCount++] = (UInt16)(i + j * (SLICE_COUNT + 1));
                 }
             }
 
@@ -428,29 +427,29 @@ namespace Demo
             ibWalls.SetData<UInt16>(indTmp);
 
             // generate cylinder geometry
-            vertTmp = new VertexPositionTBNTexture[2 * 17];
-            indTmp = new UInt16[6 * 16];
+            vertTmp = new VertexPositionTBNTexture[2 * (SECTOR_COUNT + 1)];
+            indTmp = new UInt16[6 * SECTOR_COUNT];
 
-            for (int i = 0; i <= 16; i++)
+            for (int i = 0; i <= SECTOR_COUNT; i++)
             {
                 for (int j = 0; j <= 1; j++)
                 {
-                    vertTmp[j + 2 * i].Position = new Vector3((float)Math.Cos(Math.PI * 2.0 * i / 16),
+                    vertTmp[j + 2 * i].Position = new Vector3((float)Math.Cos(Math.PI * 2.0 * i / SECTOR_COUNT),
                                                               (float)j,
-                                                              -(float)Math.Sin(Math.PI * 2.0 * i / 16));
-                    vertTmp[j + 2 * i].Normal = new Vector3((float)Math.Cos(Math.PI * 2.0 * i / 16),
+                                                              -(float)Math.Sin(Math.PI * 2.0 * i / SECTOR_COUNT));
+                    vertTmp[j + 2 * i].Normal = new Vector3((float)Math.Cos(Math.PI * 2.0 * i / SECTOR_COUNT),
                                                             0.0f,
-                                                            -(float)Math.Sin(Math.PI * 2.0 * i / 16));
-                    vertTmp[j + 2 * i].Tangent = new Vector3(-(float)Math.Sin(Math.PI * 2.0 * i / 16),
+                                                            -(float)Math.Sin(Math.PI * 2.0 * i / SECTOR_COUNT));
+                    vertTmp[j + 2 * i].Tangent = new Vector3(-(float)Math.Sin(Math.PI * 2.0 * i / SECTOR_COUNT),
                                                              0.0f,
-                                                             (float)Math.Cos(Math.PI * 2.0 * i / 16));
+                                                             (float)Math.Cos(Math.PI * 2.0 * i / SECTOR_COUNT));
                     vertTmp[j + 2 * i].Binormal = Vector3.Cross(vertTmp[j].Normal, vertTmp[j].Tangent);
-                    vertTmp[j + 2 * i].TextureCoordinate = new Vector2(i / 16f, 1.0f - j);
+                    vertTmp[j + 2 * i].TextureCoordinate = new Vector2(i / (float)SECTOR_COUNT, 1.0f - j);
                 }
             }
 
             indCount = 0;
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < SECTOR_COUNT; i++)
             {
                 // Two triangles per side strip, which gives 32 triangles.
                 indTmp[indCount++] = (UInt16)(i * 2);
@@ -519,7 +518,7 @@ namespace Demo
                     // draw sphere
                     graphics.GraphicsDevice.Vertices[0].SetSource(vbSphere, 0, VertexPositionTBNTexture.SizeInBytes);
                     graphics.GraphicsDevice.Indices = ibSphere;
-                    graphics.GraphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, 9 * 17, 0, 8 * 16 * 2);
+                    graphics.GraphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, (SLICE_COUNT + 1) * (SECTOR_COUNT + 1), 0, SLICE_COUNT * SECTOR_COUNT * 2);
                 }
 
                 // cylinders
@@ -558,7 +557,7 @@ namespace Demo
                     // draw cylinder
                     graphics.GraphicsDevice.Vertices[0].SetSource(vbCylinder, 0, VertexPositionTBNTexture.SizeInBytes);
                     graphics.GraphicsDevice.Indices = ibCylinder;
-                    graphics.GraphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, 2 * 17, 0, 2 * 16);
+                    graphics.GraphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, 2 * (SECTOR_COUNT + 1), 0, 2 * SECTOR_COUNT);
                 }
 
                 pass.End();
@@ -621,7 +620,7 @@ namespace Demo
                     fxRenderLighting.CommitChanges();
 
                     // 153 vertices and 256 triangles, the same mesh as the scene spheres.
-                    graphics.GraphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, 9 * 17, 0, 8 * 16 * 2);
+                    graphics.GraphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, (SLICE_COUNT + 1) * (SECTOR_COUNT + 1), 0, SLICE_COUNT * SECTOR_COUNT * 2);
                 }
 
                 pass.End();

@@ -153,12 +153,11 @@ namespace Demo
                 // as the normal.
                 vertSphere[slice].Position = new Vector3((float)Math.Sin((Math.PI*slice)/SLICE_COUNT), -(float)Math.Cos((Math.PI*slice)/SLICE_COUNT), 0);
                 vertSphere[slice].Normal = vertSphere[slice].Position;
-                vertSphere[slice].TextureCoordinate = new Vector2(0, 1-slice/8f);
-                // Copies each slice vertex into the last column at index slice + 9 * 16 with U set
-                // to 1, so the texture seam has its own vertices. The literal 9 is SLICE_COUNT + 1
-                // and 16 is SECTOR_COUNT, so both must change with those constants.
-                vertSphere[slice + 9 * 16] = vertSphere[slice];
-                vertSphere[slice + 9 * 16].TextureCoordinate.X = 1;
+                vertSphere[slice].TextureCoordinate = new Vector2(0, 1-slice/(float)SLICE_COUNT);
+                // Copies each slice vertex into the last column with U set to 1, so the texture
+                // seam has its own vertices.
+                vertSphere[slice + (SLICE_COUNT + 1) * SECTOR_COUNT] = vertSphere[slice];
+                vertSphere[slice + (SLICE_COUNT + 1) * SECTOR_COUNT].TextureCoordinate.X = 1;
             }
 
             for (int sector=1;sector<(SECTOR_COUNT);sector++)
@@ -167,10 +166,10 @@ namespace Demo
                 {
                     // Sweeps the sector 0 profile around the Y axis. Column "sector" starts at
                     // index 9 * sector, so the mesh has 17 columns of 9 vertices, 153 in all,
-                    // which matches the array size (9) + 9 * 16.
-                    vertSphere[slice + 9 * sector].Position = new Vector3(vertSphere[slice].Position.X * (float)Math.Cos((Math.PI*2*sector)/SECTOR_COUNT), vertSphere[slice].Position.Y, vertSphere[slice].Position.X * -(float)Math.Sin((Math.PI*2*sector)/SECTOR_COUNT));
-                    vertSphere[slice + 9 * sector].Normal = vertSphere[slice + 9 * sector].Position;
-                    vertSphere[slice + 9 * sector].TextureCoordinate = new Vector2(sector/16f, 1-slice/8f);
+                    // which matches the array size.
+                    vertSphere[slice + (SLICE_COUNT + 1) * sector].Position = new Vector3(vertSphere[slice].Position.X * (float)Math.Cos((Math.PI*2*sector)/SECTOR_COUNT), vertSphere[slice].Position.Y, vertSphere[slice].Position.X * -(float)Math.Sin((Math.PI*2*sector)/SECTOR_COUNT));
+                    vertSphere[slice + (SLICE_COUNT + 1) * sector].Normal = vertSphere[slice + (SLICE_COUNT + 1) * sector].Position;
+                    vertSphere[slice + (SLICE_COUNT + 1) * sector].TextureCoordinate = new Vector2(sector/(float)SECTOR_COUNT, 1-slice/(float)SLICE_COUNT);
                 }
             }
 
@@ -182,12 +181,12 @@ namespace Demo
             {
                 for (int slice = 0; slice < (SLICE_COUNT); slice++)
                 {
-                    indexSphere[index++] = (ushort)(slice + sector * 9);
-                    indexSphere[index++] = (ushort)((slice + 1) + sector * 9);
-                    indexSphere[index++] = (ushort)((slice + 1) + ((sector + 1) * 9));
-                    indexSphere[index++] = (ushort)((slice + 1) + ((sector + 1) * 9));
-                    indexSphere[index++] = (ushort)((slice) + ((sector + 1) * 9));
-                    indexSphere[index++] = (ushort)(slice + sector * 9);
+                    indexSphere[index++] = (ushort)(slice + sector * (SLICE_COUNT + 1));
+                    indexSphere[index++] = (ushort)((slice + 1) + sector * (SLICE_COUNT + 1));
+                    indexSphere[index++] = (ushort)((slice + 1) + ((sector + 1) * (SLICE_COUNT + 1)));
+                    indexSphere[index++] = (ushort)((slice + 1) + ((sector + 1) * (SLICE_COUNT + 1)));
+                    indexSphere[index++] = (ushort)((slice) + ((sector + 1) * (SLICE_COUNT + 1)));
+                    indexSphere[index++] = (ushort)(slice + sector * (SLICE_COUNT + 1));
                 }
             }
 
@@ -227,7 +226,7 @@ namespace Demo
                 {
                     vertSphere[slice + 2 * sector].Position = new Vector3((float)(Math.Cos((Math.PI * 2 * sector) / SECTOR_COUNT)), slice, -(float)(Math.Sin((Math.PI * 2 * sector) / SECTOR_COUNT)));
                     vertSphere[slice + 2 * sector].Normal = new Vector3((float)(Math.Cos((Math.PI * 2 * sector) / SECTOR_COUNT)), 0, -(float)(Math.Sin((Math.PI * 2 * sector) / SECTOR_COUNT)));
-                    vertSphere[slice + 2 * sector].TextureCoordinate = new Vector2(sector / 16f, 1-slice );
+                    vertSphere[slice + 2 * sector].TextureCoordinate = new Vector2(sector / (float)SECTOR_COUNT, 1-slice );
                 }
 
             }
