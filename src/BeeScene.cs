@@ -34,7 +34,7 @@ namespace Demo
         public float modelRotation = 0.0f;
         public Vector3 cameraPosition = new Vector3(0, 0, 3000);
 
-        public BeeScene(Microsoft.Xna.Framework.Game game, GraphicsDeviceManager graphics)
+        public BeeScene(Game game, GraphicsDeviceManager graphics)
             : base(game, graphics)
         {
         }

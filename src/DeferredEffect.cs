@@ -610,7 +610,7 @@ namespace Demo
                         brightness = (LIGHT_FALL_HEIGHT - particles[i].Position.Y) * 2.0f / LIGHT_FALL_HEIGHT;
                     else if (particles[i].Position.Y < -0.5f * LIGHT_FALL_HEIGHT)
                         brightness = (LIGHT_FALL_HEIGHT + particles[i].Position.Y) * 2.0f / LIGHT_FALL_HEIGHT;
-                    particles[i].Color = new Microsoft.Xna.Framework.Graphics.Color(lights[i].colour * brightness);
+                    particles[i].Color = new Color(lights[i].colour * brightness);
 
                     // light source
                     fxRenderLighting.Parameters["fLightPosition"].SetValue(parts[i].Position);

@@ -21,7 +21,7 @@ namespace Demo
         //speed and direction (neg == fade out, pos == fade in)
         private float fadeSpeed;
 
-        public EdgeDetectEffect(Microsoft.Xna.Framework.Game game, GraphicsDeviceManager graphics)
+        public EdgeDetectEffect(Game game, GraphicsDeviceManager graphics)
             : base(game, graphics)
         {
             reset();

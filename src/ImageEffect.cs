@@ -20,7 +20,7 @@ namespace Demo
         private Dictionary<string, Texture2D> textures;
         private Texture2D currentTex;
 
-        public ImageEffect(Microsoft.Xna.Framework.Game game, GraphicsDeviceManager graphics, params string[] textures)
+        public ImageEffect(Game game, GraphicsDeviceManager graphics, params string[] textures)
             : base(game, graphics)
         {
             // reset() is called before the texture dictionary exists; it must not touch textures.

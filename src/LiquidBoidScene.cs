@@ -26,7 +26,7 @@ namespace Demo
         const float RADIUS = 0.1f;
         int maxObstacles = 0;
         const int PARTICLE_COUNT = 400;
-        System.Random rand;
+        Random rand;
         float safeDist = 0.21f;
         float neighbourDistance = 0.8f;
         float obstacleRad = 0.4f;
@@ -84,7 +84,7 @@ namespace Demo
 
             boids = new Boid2d[maxBoids];
 
-            rand = new System.Random (7);
+            rand = new Random (7);
 
             cams = new List<Camera> ();
 

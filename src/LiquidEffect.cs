@@ -19,7 +19,7 @@ namespace Demo
         private const float GLASS_RADIUS = 1.5f;
 
         ParticlePhysics particlePhysics;
-        System.Random random;
+        Random random;
 
         SpriteBatch batch;
         Effect fxDefer, fxBlur, fxLighting, fxGlass;
@@ -300,7 +300,7 @@ namespace Demo
                     // Parameters change inside an active pass, so CommitChanges is needed before
                     // every draw for the new matrices to take effect.
                     effect.CommitChanges();
-                    graphics.GraphicsDevice.DrawIndexedPrimitives(Microsoft.Xna.Framework.Graphics.PrimitiveType.TriangleList, 0, 0, (SLICE_COUNT + 1) * SECTOR_COUNT + SLICE_COUNT + 1, 0, SLICE_COUNT * SECTOR_COUNT * 6 / 3);
+                    graphics.GraphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, (SLICE_COUNT + 1) * SECTOR_COUNT + SLICE_COUNT + 1, 0, SLICE_COUNT * SECTOR_COUNT * 6 / 3);
                 }
                 pass.End();
             }
@@ -334,7 +334,7 @@ namespace Demo
             foreach (EffectPass pass in fxBlur.CurrentTechnique.Passes)
             {
                 pass.Begin();
-                graphics.GraphicsDevice.DrawPrimitives(Microsoft.Xna.Framework.Graphics.PrimitiveType.TriangleFan, 0, 2);
+                graphics.GraphicsDevice.DrawPrimitives(PrimitiveType.TriangleFan, 0, 2);
                 pass.End();
             }
             fxBlur.End();
@@ -348,7 +348,7 @@ namespace Demo
             foreach (EffectPass pass in fxBlur.CurrentTechnique.Passes)
             {
                 pass.Begin();
-                graphics.GraphicsDevice.DrawPrimitives(Microsoft.Xna.Framework.Graphics.PrimitiveType.TriangleFan, 0, 2);
+                graphics.GraphicsDevice.DrawPrimitives(PrimitiveType.TriangleFan, 0, 2);
                 pass.End();
             }
             fxBlur.End();
@@ -380,7 +380,7 @@ namespace Demo
             foreach (EffectPass pass in fxBlur.CurrentTechnique.Passes)
             {
                 pass.Begin();
-                graphics.GraphicsDevice.DrawPrimitives(Microsoft.Xna.Framework.Graphics.PrimitiveType.TriangleFan, 0, 2);
+                graphics.GraphicsDevice.DrawPrimitives(PrimitiveType.TriangleFan, 0, 2);
                 pass.End();
             }
             fxBlur.End();
@@ -394,7 +394,7 @@ namespace Demo
             foreach (EffectPass pass in fxBlur.CurrentTechnique.Passes)
             {
                 pass.Begin();
-                graphics.GraphicsDevice.DrawPrimitives(Microsoft.Xna.Framework.Graphics.PrimitiveType.TriangleFan, 0, 2);
+                graphics.GraphicsDevice.DrawPrimitives(PrimitiveType.TriangleFan, 0, 2);
                 pass.End();
             }
             fxBlur.End();
@@ -463,7 +463,7 @@ namespace Demo
             foreach (EffectPass pass in fxBasic.CurrentTechnique.Passes)
             {
                 pass.Begin();
-                graphics.GraphicsDevice.DrawIndexedPrimitives(Microsoft.Xna.Framework.Graphics.PrimitiveType.TriangleList, 0, 0, (SLICE_COUNT + 1) * SECTOR_COUNT + SLICE_COUNT + 1, 0, SLICE_COUNT * SECTOR_COUNT * 6 / 3);
+                graphics.GraphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, (SLICE_COUNT + 1) * SECTOR_COUNT + SLICE_COUNT + 1, 0, SLICE_COUNT * SECTOR_COUNT * 6 / 3);
                 pass.End();
             }
             fxBasic.End();
@@ -685,7 +685,7 @@ namespace Demo
             foreach (EffectPass pass in fxGlass.CurrentTechnique.Passes)
             {
                 pass.Begin();
-                graphics.GraphicsDevice.DrawIndexedPrimitives(Microsoft.Xna.Framework.Graphics.PrimitiveType.TriangleList, 0, 0, (GLASS_SLICE_COUNT + 1) * GLASS_SECTOR_COUNT + GLASS_SLICE_COUNT + 1, 0, GLASS_SLICE_COUNT * GLASS_SECTOR_COUNT * 6 / 3);
+                graphics.GraphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, (GLASS_SLICE_COUNT + 1) * GLASS_SECTOR_COUNT + GLASS_SLICE_COUNT + 1, 0, GLASS_SLICE_COUNT * GLASS_SECTOR_COUNT * 6 / 3);
                 pass.End();
             }
             fxGlass.End();
@@ -712,7 +712,7 @@ namespace Demo
             foreach (EffectPass pass in fxLighting.CurrentTechnique.Passes)
             {
                 pass.Begin();
-                graphics.GraphicsDevice.DrawPrimitives(Microsoft.Xna.Framework.Graphics.PrimitiveType.TriangleFan, 0, 2);
+                graphics.GraphicsDevice.DrawPrimitives(PrimitiveType.TriangleFan, 0, 2);
                 pass.End();
             }
             fxLighting.End();
@@ -738,7 +738,7 @@ namespace Demo
             foreach (EffectPass pass in fxGlass.CurrentTechnique.Passes)
             {
                 pass.Begin();
-                graphics.GraphicsDevice.DrawIndexedPrimitives(Microsoft.Xna.Framework.Graphics.PrimitiveType.TriangleList, 0, 0, (GLASS_SLICE_COUNT + 1) * GLASS_SECTOR_COUNT + GLASS_SLICE_COUNT + 1, 0, GLASS_SLICE_COUNT * GLASS_SECTOR_COUNT * 6 / 3);
+                graphics.GraphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, (GLASS_SLICE_COUNT + 1) * GLASS_SECTOR_COUNT + GLASS_SLICE_COUNT + 1, 0, GLASS_SLICE_COUNT * GLASS_SECTOR_COUNT * 6 / 3);
                 pass.End();
             }
             fxGlass.End();

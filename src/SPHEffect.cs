@@ -23,7 +23,7 @@ namespace Demo
         private VertexDeclaration declVertices;
         private Texture2D texParticle;
 
-        public SPHEffect(Microsoft.Xna.Framework.Game game, GraphicsDeviceManager graphics)
+        public SPHEffect(Game game, GraphicsDeviceManager graphics)
             : base(game, graphics)
         {
             particlePhysics = new ParticlePhysics(RADIUS, PARTICLE_COUNT);
